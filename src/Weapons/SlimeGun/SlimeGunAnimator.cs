@@ -1,4 +1,3 @@
-using MoreGuns.Util;
 using UnityEngine;
 
 namespace MoreGuns.Weapons.SlimeGun;

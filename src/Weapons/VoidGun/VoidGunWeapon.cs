@@ -1,4 +1,3 @@
-using MoreGuns.Util;
 using REPOLib;
 using REPOLib.Modules;
 using UnityEngine;
