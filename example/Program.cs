@@ -96,8 +96,9 @@ internal static class Program
                 }
                 var target = UnityEngine.Object.FindObjectsOfType<PhysGrabObject>()
                     .Where(o => o.GetComponent<PlayerTumble>() == null)
-                    .Where(o => Vector3.Dot((o.centerPoint - camera.position).normalized, camera.forward) > 0.3f && Vector3.Distance(o.centerPoint, camera.position) < 4f)
-                    .OrderBy(o => Vector3.Distance(o.centerPoint, camera.position)).FirstOrDefault();
+                    .Where(o => Vector3.Distance(o.centerPoint, camera.position) < 10f)
+                    .OrderByDescending(o => Vector3.Dot((o.centerPoint - camera.position).normalized, camera.forward))
+                    .FirstOrDefault(o => Vector3.Dot((o.centerPoint - camera.position).normalized, camera.forward) > 0.3f);
                 if (target == null)
                 {
                     Console.WriteLine("nothing to grab");

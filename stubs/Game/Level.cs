@@ -129,6 +129,8 @@ public static class Level
         avatar.isLocal = local;
         avatar.photonView = root.AddComponent<PhotonView>();
         Capsule(root, new Vector3(0f, 0.9f, 0f));
+        // Moved by the player, not by physics: rays hit it, but what the player carries does not stop at it.
+        root.AddComponent<Rigidbody>().isKinematic = true;
         avatar.playerHealth = root.AddComponent<PlayerHealth>();
         avatar.voiceChat = root.AddComponent<PlayerVoiceChat>();
         var visuals = Make("Visuals", root.transform, Vector3.zero, layer);
