@@ -18,7 +18,10 @@ public sealed class GameFixture
     public GameFixture()
     {
         Console.SetOut(TextWriter.Synchronized(_log));
-        File.Delete(ConfigPath);
+        if (File.Exists(ConfigPath))
+        {
+            File.Delete(ConfigPath);
+        }
         Level.Mode = GameMode.Singleplayer;
         Level.Build();
         new GameObject("BepInEx_Manager").AddComponent<Plugin>();

@@ -257,26 +257,26 @@ internal static class GamePrefabs
         _holder = new GameObject("GamePrefabs");
         _holder.SetActive(false);
         Object.DontDestroyOnLoad(_holder);
-        _guns = new() { Gun("Handgun", 1, 0f), Gun("Shotgun", 6, 10f), Gun("Tranq", 1, 0f), Gun("Laser", 1, 0f) };
+        _guns = new() { Gun("Handgun", 1, 0f, 0.45f), Gun("Shotgun", 6, 10f, 0.8f), Gun("Tranq", 1, 0f, 0.6f), Gun("Laser", 1, 0f, 0.55f) };
         return _guns;
     }
 
-    private static Item Gun(string kind, int bullets, float spread)
+    private static Item Gun(string kind, int bullets, float spread, float length)
     {
         string name = "Item Gun " + kind;
         var go = Level.Make(name, _holder.transform, Vector3.zero, LayerMask.NameToLayer("PhysGrabObject"));
         var attributes = go.AddComponent<ItemAttributes>();
         var gun = go.AddComponent<ItemGun>();
         go.AddComponent<Rigidbody>();
-        go.AddComponent<BoxCollider>().size = new Vector3(0.12f, 0.2f, 0.45f);
+        go.AddComponent<BoxCollider>().size = new Vector3(0.12f, 0.2f, length);
         go.AddComponent<PhysGrabObject>();
         go.AddComponent<PhotonView>();
         go.AddComponent<ItemBattery>();
         if (kind == "Tranq") go.AddComponent<ItemGunTranq>();
         if (kind == "Laser") go.AddComponent<ItemGunLaser>();
-        gun.gunMuzzle = Level.Make("Muzzle", go.transform, new Vector3(0f, 0.05f, 0.25f)).transform;
+        gun.gunMuzzle = Level.Make("Muzzle", go.transform, new Vector3(0f, 0.05f, length * 0.5f + 0.03f)).transform;
         var material = new Material("Gun", "_Color", "_EmissionColor", "_MainTex") { color = new Color(0.5f, 0.5f, 0.5f) };
-        Level.Cube(Level.Make("Mesh", go.transform, Vector3.zero), new Vector3(0.1f, 0.15f, 0.4f), material);
+        Level.Cube(Level.Make("Mesh", go.transform, Vector3.zero), new Vector3(0.1f, 0.15f, length - 0.05f), material);
         gun.numberOfBullets = bullets;
         gun.gunRandomSpread = spread;
         gun.hasBuildUp = kind == "Tranq";

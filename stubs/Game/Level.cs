@@ -25,18 +25,18 @@ public static class Level
     public static PlayerAvatar LocalPlayer { get; private set; }
     public static PlayerAvatar RemotePlayer { get; private set; }
 
-    // A 24 x 24 m room (floor top y = 0, walls at x/z = ±12, ceiling at y = 6), the managers and the players.
+    // A 24 x 24 m room (floor top y = 0, walls at x/z = ±12, ceiling at y = 8), the managers and the players.
     public static void Build()
     {
         foreach (var g in Built) if (g != null) Object.DestroyImmediate(g);
         Built.Clear();
         var room = Make("Room", null, Vector3.zero);
         Solid(room, "Floor", new Vector3(0f, -0.5f, 0f), new Vector3(24f, 1f, 24f));
-        Solid(room, "Ceiling", new Vector3(0f, 6.5f, 0f), new Vector3(26f, 1f, 26f));
-        Solid(room, "Wall East", new Vector3(12.5f, 3f, 0f), new Vector3(1f, 8f, 26f));
-        Solid(room, "Wall West", new Vector3(-12.5f, 3f, 0f), new Vector3(1f, 8f, 26f));
-        Solid(room, "Wall North", new Vector3(0f, 3f, 12.5f), new Vector3(26f, 8f, 1f));
-        Solid(room, "Wall South", new Vector3(0f, 3f, -12.5f), new Vector3(26f, 8f, 1f));
+        Solid(room, "Ceiling", new Vector3(0f, 8.5f, 0f), new Vector3(26f, 1f, 26f));
+        Solid(room, "Wall East", new Vector3(12.5f, 4f, 0f), new Vector3(1f, 10f, 26f));
+        Solid(room, "Wall West", new Vector3(-12.5f, 4f, 0f), new Vector3(1f, 10f, 26f));
+        Solid(room, "Wall North", new Vector3(0f, 4f, 12.5f), new Vector3(26f, 10f, 1f));
+        Solid(room, "Wall South", new Vector3(0f, 4f, -12.5f), new Vector3(26f, 10f, 1f));
         Root(room);
 
         Manager<StatsManager>();
