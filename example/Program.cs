@@ -147,7 +147,7 @@ internal static class Program
         }
         foreach (var player in SemiFunc.PlayerGetAll())
         {
-            Console.WriteLine($"player {player.name} pos {player.transform.position} scale {player.playerAvatarVisuals.transform.localScale.x:0.00} health {player.playerHealth.health} tumbling {player.tumble.isTumbling}");
+            Console.WriteLine($"player {player.name} pos {player.transform.position} scale {player.playerAvatarVisuals.transform.localScale.x:0.00} health {player.playerHealth.health} voice pitch {player.voiceChat.pitchOverride:0.00} tumbling {player.tumble.isTumbling}");
         }
         foreach (var obj in UnityEngine.Object.FindObjectsOfType<PhysGrabObject>())
         {

@@ -152,13 +152,11 @@ public class ItemGun : MonoBehaviour
     {
         if (degrees <= 0f) return d;
         var a = Mathf.Abs(d.y) < 0.99f ? Vector3.up : new Vector3(1f, 0f, 0f);
-        var r = Cross(a, d).normalized;
-        var u = Cross(d, r);
+        var r = Vector3.Cross(a, d).normalized;
+        var u = Vector3.Cross(d, r);
         float t = Random.Range(0f, degrees) * Mathf.Deg2Rad, p = Random.Range(0f, 2f * Mathf.PI);
         return (d * Mathf.Cos(t) + (r * Mathf.Cos(p) + u * Mathf.Sin(p)) * Mathf.Sin(t)).normalized;
     }
-
-    private static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
 
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -201,7 +199,7 @@ public class HurtCollider : MonoBehaviour
         {
             if (player.isDisabled || player.playerHealth == null || player.playerHealth.health <= 0) continue;
             var body = player.Body;
-            if (body == null || !body.enabled || !Level.Overlap(b, body.bounds)) continue;
+            if (body == null || !body.enabled || !b.Intersects(body.bounds)) continue;
             if (_lastHurt.TryGetValue(player, out var at) && Time.time - at < 1f) continue;
             _lastHurt[player] = Time.time;
             PlayerHurt(player);

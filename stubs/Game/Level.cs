@@ -200,9 +200,6 @@ public static class Level
         go.AddComponent<MeshFilter>().sharedMesh = Mesh.CreateCube(size);
         go.AddComponent<MeshRenderer>().sharedMaterial = material;
     }
-
-    internal static bool Overlap(Bounds a, Bounds b) =>
-        a.min.x <= b.max.x && a.max.x >= b.min.x && a.min.y <= b.max.y && a.max.y >= b.min.y && a.min.z <= b.max.z && a.max.z >= b.min.z;
 }
 
 public static class SemiFunc
