@@ -28,9 +28,16 @@ public class DebugKeyTests : GameTest
     [Fact]
     public void TheSpawnKeyCyclesThroughTheGunsInALevel()
     {
+        // Not while chatting, in a menu level or before the level is generated.
         ChatManager.instance.chatActive = true;
         Press(KeyCode.F8);
         ChatManager.instance.chatActive = false;
+        Level.InMenu = true;
+        Press(KeyCode.F8);
+        Level.InMenu = false;
+        LevelGenerator.Instance.Generated = false;
+        Press(KeyCode.F8);
+        LevelGenerator.Instance.Generated = true;
         Assert.DoesNotContain("Debug spawned", Game.Log);
 
         foreach (var name in new[] { "Gravity Gun", "Void Gun", "Slime Gun", "Shrink Gun", "Gravity Gun" })
