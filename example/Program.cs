@@ -7,7 +7,6 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using UnityEngine;
-using UnityEngine.InputSystem;
 
 internal static class Program
 {
