@@ -39,18 +39,7 @@ public class Collider : Component
     internal virtual Bounds Local => default;
     internal bool Live => !destroyed && enabled && go.activeInHierarchy;
 
-    public Rigidbody attachedRigidbody
-    {
-        get
-        {
-            for (var t = transform; t is not null; t = t._parent)
-            {
-                var r = t.go.GetComponent<Rigidbody>();
-                if (r is not null) return r;
-            }
-            return null;
-        }
-    }
+    public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 }
 
 public class BoxCollider : Collider
