@@ -1,3 +1,4 @@
+using System.Linq;
 using MoreGuns.Weapons.SlimeGun;
 using UnityEngine;
 using Xunit;
@@ -29,6 +30,8 @@ public class SlimeGunTests : GameTest
         Assert.Single(Object.FindObjectsOfType<SlimeStuckVisual>());
         Assert.Equal(EnemyState.Stunned, enemy.Enemy.CurrentState);
         Assert.InRange(Stun(enemy), 5.5f, 6.5f);
+        // The splat settles at half its 0.47-0.63 m width: a projector's size is half across.
+        Assert.InRange(Object.FindObjectsOfType<Projector>().Last().orthographicSize, 0.23f, 0.32f);
 
         Engine.Run(6.5f);
         Assert.Equal(EnemyState.Roaming, enemy.Enemy.CurrentState);
@@ -63,5 +66,16 @@ public class SlimeGunTests : GameTest
         SlimeController.Instance.Begin(enemy.Enemy, 6f);
         Engine.Run(0.5f);
         Assert.InRange(Stun(enemy), 5.8f, 6.2f);
+    }
+
+    [Fact]
+    public void AnUpsideDownJarKeepsBubbling()
+    {
+        var gun = Spawn<SlimeGunAnimator>("Slime Gun");
+        gun.GetComponent<Rigidbody>().isKinematic = true;
+        gun.transform.rotation = Quaternion.Euler(0f, 0f, 180f);
+        int Bubbles() => gun.GetComponentsInChildren<Transform>().Count(t => t.name == "Bubble");
+        Engine.Run(20f);
+        Assert.InRange(Bubbles(), 0, 27);
     }
 }

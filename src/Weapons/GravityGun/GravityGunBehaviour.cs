@@ -12,6 +12,7 @@ public class GravityGunBehaviour : MonoBehaviour {
     private PhysGrabObject _physGrabObject;
     private Light _glow;
     private float _flash;
+    private float _glowBase;
     /// <summary>
     /// Tracks the previous state so the charge sound fires only on the transition into Buildup, not
     /// on every frame spent in it.
@@ -66,7 +67,8 @@ public class GravityGunBehaviour : MonoBehaviour {
         _flash = Mathf.Max(0f, _flash - Time.deltaTime * 6f);
         // The flash is added on top of the lerped value rather than lerped itself, so firing
         // spikes the light at once.
-        _glow.intensity = Mathf.Lerp(_glow.intensity, target, Time.deltaTime * 12f) + _flash;
+        _glowBase = Mathf.Lerp(_glowBase, target, Time.deltaTime * 12f);
+        _glow.intensity = _glowBase + _flash;
     }
 
     /// <summary>

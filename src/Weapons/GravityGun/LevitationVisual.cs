@@ -47,6 +47,8 @@ class LevitationVisual : MonoBehaviour
         if (!_ending && (_timer >= _duration || (_player == null && _object == null)))
         {
             _ending = true;
+            // An early end moves the fade-out and the destroy up to now.
+            _duration = Mathf.Min(_duration, _timer);
             if (_fx != null)
                 foreach (var ps in _fx.GetComponentsInChildren<ParticleSystem>())
                     ps.Stop(true, ParticleSystemStopBehavior.StopEmitting);

@@ -10,6 +10,7 @@ public class ShrinkGunAnimator : MonoBehaviour
     private Transform _core;
     private Vector3 _coreBase;
     private Material _coreMaterial;
+    private Material _glassMaterial;
     private readonly Transform[] _rings = new Transform[3];
     private readonly Vector3[] _ringBase = new Vector3[3];
     private Light _light;
@@ -32,7 +33,7 @@ public class ShrinkGunAnimator : MonoBehaviour
         {
             // Material instances are made per gun so animated properties do not change the shared
             // asset.
-            really.sharedMaterial = new Material(ShrinkGunWeapon.GlassMaterial);
+            really.sharedMaterial = _glassMaterial = new Material(ShrinkGunWeapon.GlassMaterial);
             really.shadowCastingMode = ShadowCastingMode.Off;
         }
 
@@ -73,6 +74,13 @@ public class ShrinkGunAnimator : MonoBehaviour
             _light.intensity = 1f;
             _light.shadows = LightShadows.None;
         }
+    }
+
+    private void OnDestroy()
+    {
+        // The material copies made in Awake go with the gun.
+        if (_glassMaterial != null) Destroy(_glassMaterial);
+        if (_coreMaterial != null) Destroy(_coreMaterial);
     }
 
     internal void OnShot()

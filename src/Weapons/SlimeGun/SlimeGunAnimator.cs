@@ -17,6 +17,8 @@ public class SlimeGunAnimator : MonoBehaviour
     private Transform _model;
     private Renderer _liquid;
     private Material _liquidMaterial;
+    private Material _jarMaterial;
+    private Material _gooMaterial;
     private SlimeJarBubbles _jarBubbles;
     private ParticleSystem _drip;
     private Light _jarLight;
@@ -72,7 +74,7 @@ public class SlimeGunAnimator : MonoBehaviour
         // changed.
         if (jarRenderer != null && SlimeGunWeapon.GlassMaterial != null)
         {
-            jarRenderer.sharedMaterial = new Material(SlimeGunWeapon.GlassMaterial);
+            jarRenderer.sharedMaterial = _jarMaterial = new Material(SlimeGunWeapon.GlassMaterial);
             jarRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         }
 
@@ -107,7 +109,7 @@ public class SlimeGunAnimator : MonoBehaviour
             Renderer gooRenderer = _goo.GetComponent<Renderer>();
             if (gooRenderer != null && SlimeGunWeapon.SurfaceMaterial != null)
             {
-                gooRenderer.sharedMaterial = new Material(SlimeGunWeapon.SurfaceMaterial);
+                gooRenderer.sharedMaterial = _gooMaterial = new Material(SlimeGunWeapon.SurfaceMaterial);
                 gooRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             }
         }
@@ -117,6 +119,18 @@ public class SlimeGunAnimator : MonoBehaviour
             GameObject drip = Object.Instantiate(SlimeGunWeapon.DripFx);
             drip.transform.SetParent(transform, false);
             _drip = drip.GetComponentInChildren<ParticleSystem>();
+        }
+    }
+
+    private void OnDestroy()
+    {
+        // The material copies made in Awake go with the gun, the bubbles' own copy included.
+        foreach (Material material in new[] { _liquidMaterial, _jarMaterial, _gooMaterial, _jarBubbles?.Material })
+        {
+            if (material != null)
+            {
+                Destroy(material);
+            }
         }
     }
 

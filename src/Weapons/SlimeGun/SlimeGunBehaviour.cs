@@ -14,6 +14,7 @@ public class SlimeGunBehaviour : MonoBehaviour
     private PhotonView _photonView;
     private Light _glow;
     private float _flash;
+    private float _glowBase;
 
     private void Awake()
     {
@@ -50,7 +51,8 @@ public class SlimeGunBehaviour : MonoBehaviour
         // top and fades at 6 per second, so 4 lasts about 0.67 s.
         float target = _gun.stateCurrent == ItemGun.State.Buildup ? 1.5f : 0f;
         _flash = Mathf.Max(0f, _flash - Time.deltaTime * 6f);
-        _glow.intensity = Mathf.Lerp(_glow.intensity, target, Time.deltaTime * 10f) + _flash;
+        _glowBase = Mathf.Lerp(_glowBase, target, Time.deltaTime * 10f);
+        _glow.intensity = _glowBase + _flash;
     }
 
     internal void OnBulletFired(Transform muzzle)

@@ -20,6 +20,11 @@ internal class SlimeJarBubbles
     /// </summary>
     internal bool Valid => _material != null;
 
+    /// <summary>
+    /// This jar's own copy of the bubble material, freed with the gun.
+    /// </summary>
+    internal Material Material => _material;
+
     private class Bubble
     {
         internal Transform T;
@@ -344,9 +349,9 @@ internal class SlimeJarBubbles
             return;
         }
 
-        // A bubble pressed against the top of the bounds without meeting the surface is removed
-        // with no pop.
-        if (along >= _halfHeight - b.Radius - 0.0001f)
+        // A bubble pressed against the top of the bounds (the bottom when the jar is upside down)
+        // without meeting the surface is removed with no pop.
+        if (Mathf.Abs(along) >= _halfHeight - b.Radius - 0.0001f)
         {
             b.Active = false;
             b.T.gameObject.SetActive(false);

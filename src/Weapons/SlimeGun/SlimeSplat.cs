@@ -121,7 +121,7 @@ namespace MoreGuns.Weapons.SlimeGun
                 {
                     // Grows from half to full size over 0.15 s; the 0.25 s gate lets it settle
                     // exactly on 1.
-                    _projector.orthographicSize = _size * Mathf.SmoothStep(0.5f, 1f, Mathf.Clamp01(_timer / 0.15f));
+                    _projector.orthographicSize = _size * 0.5f * Mathf.SmoothStep(0.5f, 1f, Mathf.Clamp01(_timer / 0.15f));
                 }
                 // Full alpha until the last 3 s, then linear to zero; at 10.5 s with life 12 the
                 // factor is 0.5.

@@ -121,6 +121,14 @@ namespace MoreGuns.Weapons.VoidGun
             _clickSound = GameAudio.MakeSound(VoidGunWeapon.ClickClip, VoidGunConfig.SoundVolume.Value * 0.9f, 0.03f);
         }
 
+        private void OnDestroy()
+        {
+            // The material copies made in Awake go with the gun.
+            if (_rimMaterial != null) Destroy(_rimMaterial);
+            if (_nebulaMaterials == null) return;
+            foreach (Material material in _nebulaMaterials) Destroy(material);
+        }
+
         private void Update()
         {
             if (_gun == null || _model == null) return;

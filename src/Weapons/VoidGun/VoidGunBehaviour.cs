@@ -13,6 +13,7 @@ namespace MoreGuns.Weapons.VoidGun
         private PhotonView _photonView;
         private Light _glow;
         private float _flash;
+        private float _glowBase;
         /// <summary>
         /// Starts as the enum default, so a first state equal to it plays no charge sound.
         /// </summary>
@@ -61,7 +62,8 @@ namespace MoreGuns.Weapons.VoidGun
             _flash = Mathf.Max(0f, _flash - Time.deltaTime * 5f);
             // The flash is added after the lerp, so it jumps instantly and then decays at 5 per
             // second.
-            _glow.intensity = Mathf.Lerp(_glow.intensity, wanted, Time.deltaTime * 10f) + _flash;
+            _glowBase = Mathf.Lerp(_glowBase, wanted, Time.deltaTime * 10f);
+            _glow.intensity = _glowBase + _flash;
         }
 
         /// <summary>Called when one of the gun's bullets is fired.</summary>
