@@ -74,8 +74,7 @@ public class SlimeGunTests : GameTest
         var gun = Spawn<SlimeGunAnimator>("Slime Gun");
         gun.GetComponent<Rigidbody>().isKinematic = true;
         gun.transform.rotation = Quaternion.Euler(0f, 0f, 180f);
-        int Bubbles() => gun.GetComponentsInChildren<Transform>().Count(t => t.name == "Bubble");
         Engine.Run(20f);
-        Assert.InRange(Bubbles(), 0, 27);
+        Assert.InRange(gun.GetComponentsInChildren<Transform>().Count(t => t.name == "Bubble"), 0, 27);
     }
 }
