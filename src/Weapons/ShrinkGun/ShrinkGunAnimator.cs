@@ -28,13 +28,13 @@ public class ShrinkGunAnimator : MonoBehaviour
         if (_model == null) return;
 
         var capsule = WeaponParts.FindDeep(_model, "Capsule");
-        var really = capsule != null ? capsule.GetComponent<Renderer>() : null;
-        if (really != null && ShrinkGunWeapon.GlassMaterial != null)
+        var capsuleRenderer = capsule != null ? capsule.GetComponent<Renderer>() : null;
+        if (capsuleRenderer != null && ShrinkGunWeapon.GlassMaterial != null)
         {
             // Material instances are made per gun so animated properties do not change the shared
             // asset.
-            really.sharedMaterial = _glassMaterial = new Material(ShrinkGunWeapon.GlassMaterial);
-            really.shadowCastingMode = ShadowCastingMode.Off;
+            capsuleRenderer.sharedMaterial = _glassMaterial = new Material(ShrinkGunWeapon.GlassMaterial);
+            capsuleRenderer.shadowCastingMode = ShadowCastingMode.Off;
         }
 
         _core = WeaponParts.FindDeep(_model, "Core");

@@ -335,15 +335,15 @@ internal class SlimeJarBubbles
             _halfHeight - b.Radius);
         b.Local = _center + flat + Vector3.up * along;
 
-        float s2 = 1f + Mathf.Sin(b.Phase * 2.3f) * 0.06f;
-        Place(b.T, b.Local, b.Radius * s2);
+        float wobbleScale = 1f + Mathf.Sin(b.Phase * 2.3f) * 0.06f;
+        Place(b.T, b.Local, b.Radius * wobbleScale);
 
         // Reached the surface: start emerging.
-        Vector3 world2 = _liquid.TransformPoint(b.Local);
-        float surface2 = SurfaceAt(world2);
+        Vector3 movedWorld = _liquid.TransformPoint(b.Local);
+        float movedSurface = SurfaceAt(movedWorld);
         // Emerge begins when the top is within 0.3 radii of the surface; 0.0001 only marks it as
         // started.
-        if (world2.y >= surface2 - bubbleWorld * 0.3f)
+        if (movedWorld.y >= movedSurface - bubbleWorld * 0.3f)
         {
             b.Emerge = 0.0001f;
             return;

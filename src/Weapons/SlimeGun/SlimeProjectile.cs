@@ -32,9 +32,9 @@ namespace MoreGuns.Weapons.SlimeGun
         /// </summary>
         internal static void Launch(SlimeGunBehaviour owner, Vector3 position, Vector3 velocity, Transform ignoreRoot)
         {
-            GameObject eye = new GameObject("SlimeProjectile");
-            eye.transform.position = position;
-            SlimeProjectile projectile = eye.AddComponent<SlimeProjectile>();
+            GameObject ball = new GameObject("SlimeProjectile");
+            ball.transform.position = position;
+            SlimeProjectile projectile = ball.AddComponent<SlimeProjectile>();
             projectile._owner = owner;
             projectile._ignoreRoot = ignoreRoot;
             projectile._velocity = velocity;
@@ -43,15 +43,15 @@ namespace MoreGuns.Weapons.SlimeGun
 
             if (SlimeGunWeapon.ProjectileFx != null)
             {
-                projectile._fx = Instantiate(SlimeGunWeapon.ProjectileFx, eye.transform, false);
+                projectile._fx = Instantiate(SlimeGunWeapon.ProjectileFx, ball.transform, false);
             }
 
-            Light scleraGlow = eye.AddComponent<Light>();
-            scleraGlow.type = LightType.Point;
-            scleraGlow.color = SlimeGunWeapon.Green;
-            scleraGlow.range = 2.5f;
-            scleraGlow.intensity = 1.5f;
-            scleraGlow.shadows = LightShadows.None;
+            Light glow = ball.AddComponent<Light>();
+            glow.type = LightType.Point;
+            glow.color = SlimeGunWeapon.Green;
+            glow.range = 2.5f;
+            glow.intensity = 1.5f;
+            glow.shadows = LightShadows.None;
         }
 
         private void Update()
@@ -76,7 +76,7 @@ namespace MoreGuns.Weapons.SlimeGun
                 return;
             }
 
-            // With the eye barely outside our own collider: give it a moment to be clear.
+            // With the ball barely outside our own collider: give it a moment to be clear.
             RaycastHit[] hits = Physics.SphereCastAll(transform.position, Radius, step / length, length, _mask,
                 QueryTriggerInteraction.Ignore);
             // SphereCastAll returns hits in no set order, so the nearest has to be picked by
