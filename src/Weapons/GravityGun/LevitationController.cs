@@ -105,7 +105,7 @@ internal class LevitationController : MonoBehaviour {
             obj.rb.worldCenterOfMass,
             Vector3.up,
             height + 1.5f,
-            (int)(SemiFunc.LayerMaskGetVisionObstruct()),
+            SemiFunc.LayerMaskGetVisionObstruct(),
             QueryTriggerInteraction.Ignore
         );
         float clamp = height + 1.5f;

@@ -80,8 +80,8 @@ public class ShrinkGunBehaviour : MonoBehaviour
 
         if (enemy != null && enemy.EnemyParent != null)
         {
-            // Enemy types with a value of 3 or more get the larger heavy scale.
-            var baseScale = (int)enemy.Type >= 3
+            // Heavy and very heavy enemies get the larger heavy scale.
+            var baseScale = enemy.Type >= Enemy.EnemyType.Heavy
                 ? ShrinkGunConfig.HeavyEnemyScale.Value
                 : ShrinkGunConfig.EnemyScale.Value;
             Send(enemy.EnemyParent.photonView, false, duration, baseScale, pitch,

@@ -44,7 +44,7 @@ internal static class ShrinkGunConfig
         // The upper bound of 0.9 keeps every shrink visibly smaller than normal size.
         EnemyScale = config.Bind("ShrinkGun.Effect", "EnemyScale", 0.3f,
             new ConfigDescription("Size of shrunk enemies.", new AcceptableValueRange<float>(0.1f, 0.9f)));
-        // Used for enemy types whose value is 3 or more.
+        // Used for Heavy and VeryHeavy enemies.
         HeavyEnemyScale = config.Bind("ShrinkGun.Effect", "HeavyEnemyScale", 0.55f,
             new ConfigDescription("Size of shrunk heavy enemies.", new AcceptableValueRange<float>(0.1f, 0.9f)));
         PlayerScale = config.Bind("ShrinkGun.Effect", "PlayerScale", 0.45f,

@@ -39,7 +39,7 @@ namespace MoreGuns.Weapons.SlimeGun
             projectile._ignoreRoot = ignoreRoot;
             projectile._velocity = velocity;
             // World geometry and enemies.
-            projectile._mask = (int)SemiFunc.LayerMaskGetVisionObstruct() | LayerMask.GetMask("Enemy");
+            projectile._mask = SemiFunc.LayerMaskGetVisionObstruct() | LayerMask.GetMask("Enemy");
 
             if (SlimeGunWeapon.ProjectileFx != null)
             {

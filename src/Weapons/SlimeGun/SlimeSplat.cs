@@ -80,7 +80,7 @@ namespace MoreGuns.Weapons.SlimeGun
         /// or nothing when it struck plain level geometry.</summary>
         private static Transform FindSurface(Vector3 point, Vector3 normal)
         {
-            int mask = (int)SemiFunc.LayerMaskGetVisionObstruct();
+            int mask = SemiFunc.LayerMaskGetVisionObstruct();
             // Casts from 0.2 m in front back through the point, reaching 0.3 m behind it.
             if (!Physics.Raycast(point + normal * 0.2f, -normal, out RaycastHit hit, 0.5f, mask,
                 QueryTriggerInteraction.Ignore))
