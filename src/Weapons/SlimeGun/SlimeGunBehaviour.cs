@@ -97,7 +97,7 @@ public class SlimeGunBehaviour : MonoBehaviour
                 ? enemy.EnemyParent.photonView.ViewID : -1;
             // RpcTarget.All includes the sender, so the master also applies the impact through the
             // RPC rather than locally.
-            _photonView.RPC("SlimeImpactRPC", RpcTarget.All,
+            _photonView.RPC(nameof(SlimeImpactRPC), RpcTarget.All,
                 point, normal, enemyViewId, duration);
         }
         else

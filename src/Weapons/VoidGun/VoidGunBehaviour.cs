@@ -25,7 +25,7 @@ namespace MoreGuns.Weapons.VoidGun
             _gun = GetComponent<ItemGun>();
             _photonView = GetComponent<PhotonView>();
 
-            Transform glow = transform.Find("VoidGlow");
+            Transform glow = transform.Find(VoidGunWeapon.GlowName);
             if (glow != null) _glow = glow.GetComponent<Light>();
         }
 
