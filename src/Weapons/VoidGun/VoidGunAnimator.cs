@@ -231,9 +231,6 @@ namespace MoreGuns.Weapons.VoidGun
 
             Color accent = Color.Lerp(CooldownColor, VoidGunWeapon.Teal, recovery);
 
-            // Brief white-out when the gun is ready again.
-            float flash = _readyFlash;
-
             // Nebula runs fast while charging and slow while recovering.
             if (_nebula != null)
             {
@@ -255,7 +252,7 @@ namespace MoreGuns.Weapons.VoidGun
                     // The accent is boosted 40% so the cooldown tint stays bright on additive
                     // materials.
                     Color tint = recovering ? accent * 1.4f : _nebulaBase[i];
-                    tint = Color.Lerp(tint, Color.white, flash * 0.6f);
+                    tint = Color.Lerp(tint, Color.white, _readyFlash * 0.6f);
                     // Alpha is forced to 1 because the colour multiply and lerp above also scale
                     // alpha.
                     tint.a = 1f;
@@ -266,7 +263,7 @@ namespace MoreGuns.Weapons.VoidGun
             if (_rimMaterial != null && _rimMaterial.HasProperty("_TintColor"))
             {
                 Color tint = recovering ? accent * 0.9f : _rimBase;
-                tint = Color.Lerp(tint, Color.white, flash * 0.7f);
+                tint = Color.Lerp(tint, Color.white, _readyFlash * 0.7f);
                 tint.a = 1f;
                 _rimMaterial.SetColor("_TintColor", tint);
             }
@@ -298,7 +295,7 @@ namespace MoreGuns.Weapons.VoidGun
             _canisterLight.color = recovering ? accent : VoidGunWeapon.Teal;
             _canisterLight.range = recovering ? 1.1f : 0.7f;
             // The flash adds up to 5 on top of whatever the state intensity is.
-            _canisterLight.intensity = lightIntensity + flash * 5f;
+            _canisterLight.intensity = lightIntensity + _readyFlash * 5f;
         }
 
         private static Transform FindDeep(Transform parent, string name)
